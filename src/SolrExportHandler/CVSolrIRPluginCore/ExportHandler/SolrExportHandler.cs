@@ -13,6 +13,7 @@ using DM2WebLib.Utils;
 using org.apache.solr.SolrSharp.Query;
 using SolrIRPlugin.SolrQuery;
 using Utilities;
+using ValueConverter = DM2WebLib.ValueConverter;
 
 namespace SolrIRPlugin
 {

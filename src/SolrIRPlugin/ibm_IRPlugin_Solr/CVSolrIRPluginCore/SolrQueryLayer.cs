@@ -1,13 +1,8 @@
-using Pelvevel.Diagnostics;
 using Pelvevel.InfoRetrieval;
 using Pelvevel.InfoRetrieval.Constants;
-using Pelvevel.InfoRetrieval.SortMetadata;
 using Pelvevel.Utils;
-using CVCommonUtilsStandard.ReportGeneration.FSAnalytics;
-using CVDM2WebLibStandard;
 using CVInfoRetrievalService.DataContract;
 using DM2ContentIndexingMsg;
-using DM2SecurityMsg;
 using DM2WebLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -5,7 +5,6 @@ using System.Web;
 using Newtonsoft.Json;
 using System.Xml.XPath;
 using DM2WebLib.Utils;
-using DM2WebLib.Configuration;
 using CVInfoRetrievalService.DataContract;
 using Newtonsoft.Json.Linq;
 using SolrIRPlugin.SolrSharpBase.Configuration;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using DM2WebLib;
 using DM2WebLib.Utils;
-using CVIRConstantsNameSpace;
 using DM2WebLib.DM2Cache;
 using SolrIRPlugin.Streaming;
 

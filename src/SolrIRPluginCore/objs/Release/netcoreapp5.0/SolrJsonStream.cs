@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DM2WebLib.Utils;
 using DM2WebLib.ValueConverter;
-using DM2WebLib.Retrieval;
 using System.Collections.Generic;
 
 namespace SolrIRPlugin
@@ -32,7 +31,7 @@ namespace SolrIRPlugin
             ulong count = 0;
             bool read = true;
             using (StreamReader streamReader = new StreamReader(this.inStream))
-            using (JsonTextReader jsonReader = new JsonTextReader(streamReader))
+            using (JsonTextReader jsonReader = new JsonTextReader(streamReader) { DateParseHandling = DateParseHandling.None })
             {
                 while (read)
                 {

@@ -1,26 +1,14 @@
 using CVInfoRetrievalServiceNameSpace;
-using CVIRConstantsNameSpace;
 using DM2WebLib;
-using DM2WebLib.Protocol;
 using DM2WebLib.Utils;
-using DM2WebLib.Retrieval;
-using CVInfoRetrievalServiceNameSpace.QueryUtils;
 using DM2WebLib.DM2Cache;
-using SolrIRPlugin.Routing;
-using DM2WebLib.Protocol.Action;
-using DM2WebLib.WSServer;
-using DM2WebLib.Protocol.ObjectPk;
 using Newtonsoft.Json.Linq;
-using DM2WebLib.Authorization;
-using DM2WebLib.Indexing;
 using System.Collections.Concurrent;
 using SolrIRPlugin.Streaming;
-using SolrIRPlugin.Streaming.Datasets;
 using SolrIRPlugin.Streaming.StreamResults;
 using DM2WebLib.DM2Cache.CacheImpl;
 using DM2WebLib.DM2Cache.CvCacheCallbackWrapper;
 using Newtonsoft.Json;
-using SolrIRPlugin.Routing.Search;
 
 namespace SolrIRPlugin
 {

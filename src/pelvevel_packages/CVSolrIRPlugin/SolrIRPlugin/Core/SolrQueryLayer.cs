@@ -2,9 +2,7 @@ using databrowseMsg;
 using DM2WebLib;
 using DM2WebLib.Utils;
 using org.apache.solr.SolrSharp.Configuration;
-using org.apache.solr.SolrSharp.Pool;
 using org.apache.solr.SolrSharp.Query;
-using org.apache.solr.SolrSharp.Query.Output;
 using org.apache.solr.SolrSharp.Query.Parameters;
 using SolrIRPlugin.SolrQuery;
 using SolrIRPlugin.SolrResults;
@@ -12,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using static DM2WebLib.Utils.ExceptionUtil;
 using System.Text.RegularExpressions;
 using DM2ContentIndexingMsg;
 using System.Linq;

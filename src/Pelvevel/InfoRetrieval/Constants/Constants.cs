@@ -1,0 +1,6 @@
+namespace Pelvevel.InfoRetrieval.Constants
+{
+    public enum ExtendedParams { SupressFacets }
+
+    public enum AdminErrors { PluginOperationErrors }
+}
