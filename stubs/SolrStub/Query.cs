@@ -32,8 +32,9 @@ class Query
         if (!at.s.StartsWith("{!"))
             return at.Clauses(false);
         var lp = at.LocalParams();
-        if (lp.GetValueOrDefault("type") != "collapse")
-            return Local(lp, at.s[at.p..]);
+        string type = lp.GetValueOrDefault("type");
+        if (type != "collapse")
+            return type is "terms" or "geofilt" ? Local(lp, at.s[at.p..]) : Parse(at.s[at.p..], out collapse);
         collapse = Collapse(lp);
         return d => true;
     }
