@@ -109,6 +109,14 @@ namespace SolrIRPlugin.Tests
             return string.Concat(stream.OutputFiles.Select(File.ReadAllText));
         }
 
+        /// <summary>
+        /// The values of the parameter in the form-encoded request.
+        /// </summary>
+        public static List<string> Parameter(string request, string name)
+        {
+            return request.Split('&').Where(p => p.StartsWith(name + "=")).Select(p => Uri.UnescapeDataString(p.Substring(name.Length + 1))).ToList();
+        }
+
         public static string Csv(params string[] lines)
         {
             return string.Concat(lines.Select(l => l + Environment.NewLine));
@@ -126,7 +134,7 @@ namespace SolrIRPlugin.Tests
 
         public List<string> Sent(string name)
         {
-            return queryBuilder.QueryUrl.Split('&').Where(p => p.StartsWith(name + "=")).Select(p => Uri.UnescapeDataString(p.Substring(name.Length + 1))).ToList();
+            return Solr.Parameter(queryBuilder.QueryUrl, name);
         }
     }
 }
