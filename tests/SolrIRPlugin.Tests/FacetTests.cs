@@ -88,7 +88,7 @@ namespace SolrIRPlugin.Tests
             var layer = Solr.Init(new FacetLayer(duplicateFilesStats: true), core);
             var stats = new StatsInfo() { statsField = "SIZEINKB", responseFields = new List<string>() { "sum" }, statsGroup = new List<StatsGroup>() { new StatsGroup() { groupName = "author", count = 5 } } };
             layer.AddJSONStats(stats);
-            Assert.Equal(true, (bool)layer.JsonFacet()["Facet1"]["allBuckets"]);
+            Assert.True((bool)layer.JsonFacet()["Facet1"]["allBuckets"]);
             Assert.Equal(2, stats.statsGroup.Count);
 
             layer = Solr.Init(new FacetLayer(overallStats: true), core);

@@ -22,7 +22,7 @@ namespace SolrIRPlugin.Tests
             string query = layer.BuildQuery("author", "ann");
             Assert.Equal("author:\"ann\"", query);
             var handler = Solr.Init(new SolrSelectExportHandler(layer), core);
-            Assert.Equal(Solr.Csv("1,alpha beta", "3,delta"), Solr.Select(handler, query, "CONTENTID,title", "CONTENTID asc", 2));
+            Assert.Equal(Solr.Csv("1,alpha beta,2024-01-10T00:00:00Z", "3,delta,2024-03-10T00:00:00Z"), Solr.Select(handler, query, "CONTENTID,title,MODIFIEDTIME", "CONTENTID asc", 2));
         }
 
         [Fact]
