@@ -27,11 +27,10 @@ namespace PluginHost
 
         public static int Main(string[] args)
         {
-            var flags = args.Where(a => a.StartsWith("--")).ToList();
-            var words = args.Where(a => !a.StartsWith("--")).ToList();
-            int pageIndex = args.ToList().IndexOf("--page");
+            int pageIndex = Array.IndexOf(args, "--page");
             string page = pageIndex >= 0 && pageIndex + 1 < args.Length ? args[pageIndex + 1] : "10,0";
-            words.Remove(page);
+            var flags = args.Where(a => a.StartsWith("--")).ToList();
+            var words = args.Where((a, i) => !a.StartsWith("--") && (pageIndex < 0 || i != pageIndex + 1)).ToList();
             if (words.Count < 2)
             {
                 Console.Error.WriteLine(Usage);
