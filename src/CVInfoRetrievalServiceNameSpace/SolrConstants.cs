@@ -1,21 +1,21 @@
 namespace CVInfoRetrievalServiceNameSpace
 {
     /// <summary>
-    /// Names of Solr fields that the service's own schema defines; their values are not known to the plug-in.
+    /// Names of Solr fields that the service's own schema defines.
     /// </summary>
     public static class SolrConstants
     {
         public static class SolrField
         {
-            public static readonly string Id;
-            public static readonly string DMCCN;
+            public static readonly string Id = "id";
+            public static readonly string DMCCN = "DMCCN";
         }
 
         public static class Keywords
         {
-            public static readonly string AMID;
-            public static readonly string AMOF;
-            public static readonly string ContentId;
+            public static readonly string AMID = "AMID";
+            public static readonly string AMOF = "AMOF";
+            public static readonly string ContentId = "contentid";
         }
     }
 }
