@@ -340,14 +340,16 @@ namespace SolrIRPlugin
         }
 
         /// <summary>
-        /// Streaming export: sends search(core, q, fl, sort, qt="/export") to the core's /stream handler and writes the tuples as CSV.
+        /// Streaming export: sends search(core, q, fq, fl, sort, qt="/export") to the core's /stream handler and writes the tuples as CSV.
         /// </summary>
         public virtual Stream Export(string queryString, uint pageSize, ulong offset, ExportResultsInput expInput)
         {
             expInput.fields = expInput.fields ?? SolrFieldList().Split(',');
             string core = solrSearcher.SOLR.Substring(solrSearcher.SOLR.LastIndexOf('/') + 1);
-            string query = string.IsNullOrEmpty(queryString) ? "*:*" : queryString.Replace("\\", "\\\\").Replace("\"", "\\\"");
-            string expr = $"search({core},q=\"{query}\",fl=\"{string.Join(",", expInput.fields)}\",sort=\"{SolrSortSpec(null)}\",qt=\"/export\")";
+            Func<string, string> escape = s => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+            string query = string.IsNullOrEmpty(queryString) ? "*:*" : escape(queryString);
+            string filters = string.Concat(queryFilters.Select(f => $",fq=\"{escape(f.ToString())}\""));
+            string expr = $"search({core},q=\"{query}\"{filters},fl=\"{string.Join(",", expInput.fields)}\",sort=\"{SolrSortSpec(null)}\",qt=\"/export\")";
             logger.DebugLvl("SolrQueryLayer:Export", QueryLogLevel, "Submit stream query:[{0}/stream?expr={1}]", solrSearcher.SOLR, expr);
             var response = DM2SolrSearcher.GetResultStreamFromPost(solrSearcher.SOLR + "/stream", "expr=" + Uri.EscapeDataString(expr), QueryTimeoutInMS);
             return new SolrStreamExportHandler(this, expInput).ProcessSolrStream(response.GetResponseStream());

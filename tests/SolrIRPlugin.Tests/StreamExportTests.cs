@@ -11,9 +11,10 @@ namespace SolrIRPlugin.Tests
     {
         private static readonly string core = Solr.Core("CONTENTID=1|szkb=10|category=a|category=b|title=x", "CONTENTID=2|szkb=20|category=c|title=y", "CONTENTID=3|szkb=30|title=z");
 
-        private static ExportStream Export(string fields, string query, ExportResultsInput input)
+        private static ExportStream Export(string fields, string query, ExportResultsInput input, Action<SolrQueryLayer> filter = null)
         {
             var layer = Solr.Fields(Solr.Init(new SolrQueryLayer(), core), fields, "SIZEINKB desc");
+            filter?.Invoke(layer);
             return (ExportStream)layer.Export(query ?? layer.BuildQuery("title", new List<string>() { "x", "z" }, QueryOperator.OR), 0, 0, input);
         }
 
@@ -28,6 +29,10 @@ namespace SolrIRPlugin.Tests
             using (var stream = Export("CONTENTID,title", null, Solr.Input(true)))
             {
                 Assert.Equal(Solr.Csv("3,z", "1,x"), new StreamReader(stream).ReadToEnd());
+            }
+            using (var stream = Export("CONTENTID,title", null, Solr.Input(true), layer => layer.BuildQueryFilter(layer.BuildQuery("category", "a"))))
+            {
+                Assert.Equal(Solr.Csv("1,x"), new StreamReader(stream).ReadToEnd());
             }
         }
 
