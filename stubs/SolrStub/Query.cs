@@ -16,32 +16,35 @@ class Query
     static readonly Regex PhraseRe = new Regex(@"\G""((?:[^""\\]|\\.)*)""", RegexOptions.Singleline);
     static readonly Regex RangeRe = new Regex(@"\G([\[{])\s*(.*?)\s+TO\s+(.*?)\s*([\]}])");
 
-    readonly string s;
+    readonly string s, df, op;
     int p;
 
-    Query(string text)
+    Query(string text, string df, string op)
     {
         s = text.Trim();
+        this.df = df;
+        this.op = op;
     }
 
-    /// <summary>Parses q or an fq; a collapse filter comes back in <paramref name="collapse"/> instead.</summary>
-    public static Func<Doc, bool> Parse(string q, out Func<List<Doc>, List<Doc>> collapse)
+    /// <summary>Parses q or an fq, a clause without a field searching df, joined by q.op;
+    /// a collapse filter comes back in <paramref name="collapse"/> instead.</summary>
+    public static Func<Doc, bool> Parse(string q, out Func<List<Doc>, List<Doc>> collapse, string df, string op)
     {
         collapse = null;
-        var at = new Query(q);
+        var at = new Query(q, df, op);
         if (!at.s.StartsWith("{!"))
             return at.Clauses(false);
         var lp = at.LocalParams();
         string type = lp.GetValueOrDefault("type");
         if (type != "collapse")
-            return type is "terms" or "geofilt" ? Local(lp, at.s[at.p..]) : Parse(at.s[at.p..], out collapse);
+            return type is "terms" or "geofilt" ? at.Local(lp, at.s[at.p..]) : Parse(at.s[at.p..], out collapse, lp.GetValueOrDefault("df") ?? df, lp.GetValueOrDefault("q.op") ?? op);
         collapse = Collapse(lp);
         return d => true;
     }
 
     static Func<Doc, bool> Has(string field, Func<string, bool> match) => d => d.TryGetValue(field, out var l) && l.Any(match);
 
-    static Func<Doc, bool> Local(Dictionary<string, string> lp, string v)
+    Func<Doc, bool> Local(Dictionary<string, string> lp, string v)
     {
         switch (lp.GetValueOrDefault("type"))
         {
@@ -57,7 +60,7 @@ class Query
                     return Km(la, lo, Num(c[0]), Num(c[1])) <= km;
                 });
             default:
-                return Parse(v, out _);
+                return Parse(v, out _, lp.GetValueOrDefault("df") ?? df, lp.GetValueOrDefault("q.op") ?? op);
         }
     }
 
@@ -80,11 +83,11 @@ class Query
         };
     }
 
-    /// <summary>A clause list, Lucene style: default OR, AND makes both sides required.</summary>
+    /// <summary>A clause list, Lucene style: AND makes both sides required, OR both optional, else q.op (default OR) rules.</summary>
     Func<Doc, bool> Clauses(bool inner)
     {
         var list = new List<(int Occur, Func<Doc, bool> F)>(); // Occur: 0 should, 1 must, 2 must not
-        bool and = false;
+        bool conjAnd = false, conjOr = false;
         while (true)
         {
             Ws();
@@ -96,21 +99,26 @@ class Query
             }
             if (Word("AND"))
             {
-                and = true;
+                conjAnd = true;
                 continue;
             }
             if (Word("OR"))
+            {
+                if (op == "AND" && list.Count > 0 && list[^1].Occur == 1)
+                    list[^1] = (0, list[^1].F);
+                conjOr = true;
                 continue;
+            }
             int mod = 0;
             if (s[p] == '+' || s[p] == '-')
                 mod = s[p++] == '+' ? 1 : 2;
             else if (Word("NOT"))
                 mod = 2;
             var f = Primary();
-            if (and && list.Count > 0 && list[^1].Occur == 0)
+            if (conjAnd && list.Count > 0 && list[^1].Occur == 0)
                 list[^1] = (1, list[^1].F);
-            list.Add((mod == 2 ? 2 : mod == 1 || and ? 1 : 0, f));
-            and = false;
+            list.Add((mod == 2 ? 2 : mod == 1 || conjAnd || op == "AND" && !conjOr ? 1 : 0, f));
+            conjAnd = conjOr = false;
         }
         return d =>
         {
@@ -145,13 +153,15 @@ class Query
             p++;
         string field = s[st..p];
         if (field == "" || p >= s.Length || s[p++] != ':')
-            throw Err("no field name specified in query and no default specified via 'df' param");
+        {
+            field = df ?? throw Err("no field name specified in query and no default specified via 'df' param");
+            p = st;
+        }
         Match m;
         if ((m = PhraseRe.Match(s, p)).Success)
         {
             p += m.Length;
-            string v = Unescape(m.Groups[1].Value);
-            return Has(field, x => Equal(x, v));
+            return Has(field, Matches(field, Unescape(m.Groups[1].Value)));
         }
         if ((m = RangeRe.Match(s, p)).Success)
         {
@@ -165,9 +175,17 @@ class Query
             throw Err("bad value for " + field);
         if (raw == "*")
             return field == "*" ? d => true : d => d.ContainsKey(field);
-        string t = Unescape(raw);
-        return Has(field, x => Equal(x, t));
+        return Has(field, Matches(field, Unescape(raw)));
     }
+
+    /// <summary>A text_general value matches by its words in a row, lower-cased and split at what is not a letter or digit; other types as one value.</summary>
+    static Func<string, bool> Matches(string field, string v)
+    {
+        string want = Words(v);
+        return SolrStubServer.Fields.GetValueOrDefault(field).Type != "text_general" ? x => Equal(x, v) : x => want.Length > 2 && Words(x).Contains(want);
+    }
+
+    static string Words(string v) => " " + string.Join(" ", Regex.Split(v.ToLowerInvariant(), @"[^\p{L}\p{N}]+").Where(w => w != "")) + " ";
 
     /// <summary>Reads a bare value up to white space or a parenthesis, keeping escapes.</summary>
     string Raw()

@@ -40,9 +40,10 @@ class Params : List<KeyValuePair<string, string>>
 /// <summary>A small in-memory stand-in for Apache Solr, served over HTTP on 127.0.0.1.</summary>
 public class SolrStubServer : IDisposable
 {
-    static readonly Dictionary<string, (string Type, bool Multi)> Fields = XDocument.Parse(Resource("schema.xml"))
+    internal static readonly Dictionary<string, (string Type, bool Multi)> Fields = XDocument.Parse(Resource("schema.xml"))
         .Descendants("field").ToDictionary(f => (string)f.Attribute("name"), f => ((string)f.Attribute("type"), (string)f.Attribute("multiValued") == "true"));
 
+    static readonly string Df = (string)JObject.Parse(Resource("config.json"))["requestHandler"]["/select"]["defaults"]["df"];
     static readonly Regex ExprRe = new Regex(@"^search\(\s*([^,()\s]+)((?:\s*,\s*\w+\s*=\s*""(?:[^""\\]|\\.)*"")*)\s*\)$", RegexOptions.Singleline);
     static readonly Regex ArgRe = new Regex(@"(\w+)\s*=\s*""((?:[^""\\]|\\.)*)""", RegexOptions.Singleline);
 
@@ -165,7 +166,7 @@ public class SolrStubServer : IDisposable
             case "select":
                 return Select(core, p);
             case "export":
-                var found = Export(core, p.Get("q"), p.All("fq"), p.Get("fl"), p.Get("sort"));
+                var found = Export(core, p);
                 var response = new JObject { ["numFound"] = found.Count, ["docs"] = Render(found, p.Get("fl")) };
                 return new JObject { ["responseHeader"] = ok, ["response"] = response };
             case "stream":
@@ -183,14 +184,14 @@ public class SolrStubServer : IDisposable
         }
     }
 
-    /// <summary>The docs of a core matching q and every fq, collapse filters applied last.</summary>
-    static List<Doc> Find(List<Doc> docs, string q, List<string> fqs)
+    /// <summary>The docs of a core matching q and every fq, collapse filters applied last; df and q.op else the /select defaults.</summary>
+    static List<Doc> Find(List<Doc> docs, Params p)
     {
-        var preds = new List<Func<Doc, bool>> { Query.Parse(q ?? "*:*", out var c) };
-        var collapses = new List<Func<List<Doc>, List<Doc>>> { c };
-        foreach (var fq in fqs)
+        var preds = new List<Func<Doc, bool>>();
+        var collapses = new List<Func<List<Doc>, List<Doc>>>();
+        foreach (var q in p.All("fq").Prepend(p.Get("q") ?? "*:*"))
         {
-            preds.Add(Query.Parse(fq, out c));
+            preds.Add(Query.Parse(q, out var c, p.Get("df") ?? Df, p.Get("q.op")));
             collapses.Add(c);
         }
         var found = docs.Where(d => preds.All(f => f(d))).ToList();
@@ -205,7 +206,7 @@ public class SolrStubServer : IDisposable
         int start = Int(p, "start", 0), rows = Int(p, "rows", 10);
         var names = p.Get("shards")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(s => s.Split('/').SkipWhile(x => x != "solr").Skip(1).FirstOrDefault() ?? throw new SolrError(400, "Invalid shard: " + s));
-        var found = (names ?? new[] { core }).SelectMany(n => Find(Core(n), p.Get("q"), p.All("fq"))).ToList();
+        var found = (names ?? new[] { core }).SelectMany(n => Find(Core(n), p)).ToList();
         if (sort != null)
             found = Query.Sort(found, sort);
         string mark = p.Get("cursorMark"), next = null;
@@ -250,13 +251,14 @@ public class SolrStubServer : IDisposable
         return v == null ? def : int.TryParse(v, out int n) ? n : throw new SolrError(400, $"Invalid Number: {v}");
     }
 
-    List<Doc> Export(string core, string q, List<string> fqs, string fl, string sort)
+    List<Doc> Export(string core, Params p)
     {
+        string fl = p.Get("fl"), sort = p.Get("sort");
         if (string.IsNullOrWhiteSpace(fl))
             throw new SolrError(400, "export field list (fl) must be specified");
         if (string.IsNullOrWhiteSpace(sort))
             throw new SolrError(400, "export sort parameter must be specified");
-        return Query.Sort(Find(Core(core), q, fqs), Query.ParseSort(sort));
+        return Query.Sort(Find(Core(core), p), Query.ParseSort(sort));
     }
 
     /// <summary>Runs search(core,q="…",fl="…",sort="…",qt="/export") into tuples.</summary>
@@ -272,10 +274,10 @@ public class SolrStubServer : IDisposable
             {
                 if (a.Groups[1].Value is not ("q" or "fl" or "sort" or "qt" or "fq"))
                     throw new SolrError(400, "Unknown parameter in search expression: " + a.Groups[1].Value);
-                args.Add(new(a.Groups[1].Value, a.Groups[2].Value.Replace("\\\"", "\"")));
+                args.Add(new(a.Groups[1].Value, Regex.Replace(a.Groups[2].Value, @"\\(.)", "$1", RegexOptions.Singleline)));
             }
             string core = m.Groups[1].Value;
-            var found = Export(core, args.Get("q"), args.All("fq"), args.Get("fl"), args.Get("sort"));
+            var found = Export(core, args);
             var docs = Render(found, args.Get("fl"));
             docs.AddFirst(new JObject { ["numFound"] = found.Count });
             docs.Add(new JObject { ["EOF"] = true, ["RESPONSE_TIME"] = 0 });
@@ -335,7 +337,7 @@ public class SolrStubServer : IDisposable
             case "delete":
                 foreach (var x in root.Elements())
                 {
-                    var gone = x.Name == "query" ? Find(docs, x.Value, new List<string>())
+                    var gone = x.Name == "query" ? Find(docs, new Params { new("q", x.Value) })
                         : x.Name == "id" ? docs.Where(d => Id(d) == x.Value.Trim()).ToList()
                         : throw new SolrError(400, $"Unexpected <{x.Name}> in <delete>");
                     docs.RemoveAll(gone.Contains);
@@ -390,7 +392,7 @@ public class SolrStubServer : IDisposable
         }
         List<Doc> targets;
         if (query != null)
-            targets = Find(docs, query.Value, new List<string>());
+            targets = Find(docs, new Params { new("q", query.Value) });
         else if (id == null)
             throw new SolrError(400, "Document is missing mandatory uniqueKey field: contentid");
         else if ((targets = docs.Where(o => Id(o) == id).ToList()).Count == 0)

@@ -79,7 +79,7 @@ namespace SolrIRPlugin.Tests
                 Assert.Equal(new JObject(new JProperty("delete-" + names[i++], name)).ToString(), new JObject(delete).ToString());
             }
             var handler = config.BuildComponentRequest(new ComponentRequestWrapper() { operationType = ApiOperationType.Add, configComponent = ConfigComponentName.requestHandler, componentInfo = info.requestHandlers["/select"] });
-            Assert.True(JToken.DeepEquals(JObject.Parse("{'name':'/select','class':'solr.SearchHandler','defaults':{'echoParams':'explicit','rows':10}}"), handler.Value));
+            Assert.True(JToken.DeepEquals(JObject.Parse("{'name':'/select','class':'solr.SearchHandler','defaults':{'echoParams':'explicit','rows':10,'df':'content'}}"), handler.Value));
         }
 
         [Fact]

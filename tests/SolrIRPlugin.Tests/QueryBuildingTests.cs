@@ -41,6 +41,19 @@ namespace SolrIRPlugin.Tests
         }
 
         [Fact]
+        public void KeywordQuerySearchesTheDefaultTextFieldByWord()
+        {
+            string text = Solr.Core("CONTENTID=1|content=red apple|body=red car", "CONTENTID=2|content=Red car", "CONTENTID=3|content=blue boat|body=red boat");
+            var keyword = Solr.Init(new SolrQueryLayer(), text);
+            var handler = Solr.Init(new SolrSelectExportHandler(keyword), text);
+            Func<string, uint, string> select = (query, rows) => Solr.Select(handler, query, "CONTENTID", "CONTENTID asc", rows);
+            Assert.Equal(Solr.Csv("1", "2"), select(keyword.BuildQuery("KEYWORD", new List<string>() { "red" }, QueryOperator.OR), 2));
+            Assert.Equal(Solr.Csv("2"), select(keyword.BuildQuery("KEYWORD", new List<string>() { "red", "car" }, QueryOperator.AND), 1));
+            Assert.Equal(Solr.Csv("1", "3"), select(keyword.BuildQuery("KEYWORD", new List<string>() { "apple", "boat" }, QueryOperator.OR), 2));
+            Assert.Equal(Solr.Csv("1"), select(keyword.BuildQueryPrefix("lucene", new List<string>() { "q.op", "df" }, new List<string>() { "AND", "body" }) + "red car", 1));
+        }
+
+        [Fact]
         public void FieldKnownToNeitherProfileNorSchemaIsLeftOut()
         {
             Assert.Equal("", layer.BuildQuery("NOSUCHFIELD", "x"));
