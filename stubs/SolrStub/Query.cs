@@ -37,15 +37,16 @@ class Query
         var lp = at.LocalParams();
         string type = lp.GetValueOrDefault("type");
         if (type != "collapse")
-            return type is "terms" or "geofilt" ? at.Local(lp, at.s[at.p..]) : Parse(at.s[at.p..], out collapse, lp.GetValueOrDefault("df") ?? df, lp.GetValueOrDefault("q.op") ?? op);
+            return at.Local(lp, at.s[at.p..], out collapse);
         collapse = Collapse(lp);
         return d => true;
     }
 
     static Func<Doc, bool> Has(string field, Func<string, bool> match) => d => d.TryGetValue(field, out var l) && l.Any(match);
 
-    Func<Doc, bool> Local(Dictionary<string, string> lp, string v)
+    Func<Doc, bool> Local(Dictionary<string, string> lp, string v, out Func<List<Doc>, List<Doc>> collapse)
     {
+        collapse = null;
         switch (lp.GetValueOrDefault("type"))
         {
             case "terms":
@@ -60,7 +61,7 @@ class Query
                     return Km(la, lo, Num(c[0]), Num(c[1])) <= km;
                 });
             default:
-                return Parse(v, out _, lp.GetValueOrDefault("df") ?? df, lp.GetValueOrDefault("q.op") ?? op);
+                return Parse(v, out collapse, lp.GetValueOrDefault("df") ?? df, lp.GetValueOrDefault("q.op") ?? op);
         }
     }
 
@@ -147,7 +148,7 @@ class Query
             return g;
         }
         if (string.CompareOrdinal(s, p, "{!", 0, 2) == 0)
-            return Local(LocalParams(), Raw());
+            return Local(LocalParams(), Raw(), out _);
         int st = p;
         while (p < s.Length && !char.IsWhiteSpace(s[p]) && s[p] != '(' && s[p] != ')' && s[p] != ':')
             p++;
@@ -181,11 +182,13 @@ class Query
     /// <summary>A text_general value matches by its words in a row, lower-cased and split at what is not a letter or digit; other types as one value.</summary>
     static Func<string, bool> Matches(string field, string v)
     {
+        if (SolrStubServer.Fields.GetValueOrDefault(field).Type != "text_general")
+            return x => Equal(x, v);
         string want = Words(v);
-        return SolrStubServer.Fields.GetValueOrDefault(field).Type != "text_general" ? x => Equal(x, v) : x => want.Length > 2 && Words(x).Contains(want);
+        return x => want.Length > 2 && Words(x).Contains(want);
     }
 
-    static string Words(string v) => " " + string.Join(" ", Regex.Split(v.ToLowerInvariant(), @"[^\p{L}\p{N}]+").Where(w => w != "")) + " ";
+    static string Words(string v) => " " + string.Join(" ", Regex.Matches(v.ToLowerInvariant(), @"[\p{L}\p{N}]+")) + " ";
 
     /// <summary>Reads a bare value up to white space or a parenthesis, keeping escapes.</summary>
     string Raw()
