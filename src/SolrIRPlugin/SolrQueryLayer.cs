@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security;
@@ -344,12 +345,16 @@ namespace SolrIRPlugin
         /// </summary>
         public virtual Stream Export(string queryString, uint pageSize, ulong offset, ExportResultsInput expInput)
         {
+            if (expInput.fields == null && !(Fields?.Count > 0))
+            {
+                throw new Exception("Export handler cannot work without fields list (fl)");
+            }
             expInput.fields = expInput.fields ?? SolrFieldList().Split(',');
             string core = solrSearcher.SOLR.Substring(solrSearcher.SOLR.LastIndexOf('/') + 1);
             Func<string, string> escape = s => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
             string query = string.IsNullOrEmpty(queryString) ? "*:*" : escape(queryString);
             string filters = string.Concat(queryFilters.Select(f => $",fq=\"{escape(f.ToString())}\""));
-            string expr = $"search({core},q=\"{query}\"{filters},fl=\"{string.Join(",", expInput.fields)}\",sort=\"{SolrSortSpec(null)}\",qt=\"/export\")";
+            string expr = $"search({core},q=\"{query}\"{filters},fl=\"{string.Join(",", expInput.fields)}\",sort=\"{(SortFields?.Count > 0 ? SolrSortSpec(null) : "contentid asc")}\",qt=\"/export\")";
             logger.DebugLvl("SolrQueryLayer:Export", QueryLogLevel, "Submit stream query:[{0}/stream?expr={1}]", solrSearcher.SOLR, expr);
             var response = DM2SolrSearcher.GetResultStreamFromPost(solrSearcher.SOLR + "/stream", "expr=" + Uri.EscapeDataString(expr), QueryTimeoutInMS);
             return new SolrStreamExportHandler(this, expInput).ProcessSolrStream(response.GetResponseStream());
@@ -405,7 +410,7 @@ namespace SolrIRPlugin
         /// </summary>
         protected string GetFormattedTimeFromUnixTime(string unixTime)
         {
-            return Helpers.UnixTimeToDateTime(long.Parse(unixTime)).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+            return Helpers.UnixTimeToDateTime(long.Parse(unixTime)).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -119,9 +119,10 @@ namespace Utilities
 
         private void MergeFiles(List<string> inputs, csvWriter writer)
         {
-            var readers = inputs.Select(f => new StreamReader(new CVFileStream(f, null, false))).ToList();
+            var readers = new List<StreamReader>();
             try
             {
+                readers.AddRange(inputs.Select(f => new StreamReader(new CVFileStream(f, null, false))));
                 var heads = readers.Select(ReadRecord).ToList();
                 while (true)
                 {

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Pelvevel.InfoRetrieval;
 using Xunit;
 
@@ -29,6 +31,10 @@ namespace SolrIRPlugin.Tests
             {
                 Assert.Equal(Solr.Csv("5,100,\"c,d\"", "1,10,a", "2,3,b"), Solr.Read(stream));
                 Assert.Equal(3UL, stream.TotalHits);
+            }
+            using (var stream = (ExportStream)Handler("CONTENTID,category", "CONTENTID asc", Solr.Core("CONTENTID=9|category=say \"hi\"|category=x")).Export("*:*", 0, 0, Solr.Input()))
+            {
+                Assert.Equal(Solr.Csv("9,\"say \"\"hi\"\",x\""), Solr.Read(stream));
             }
         }
 
@@ -73,6 +79,7 @@ namespace SolrIRPlugin.Tests
             {
                 Assert.Equal(Solr.Csv("5,100,\"c,d\"", "4,2,f", "3,20,e", "2,3,b", "1,10,a"), new StreamReader(stream).ReadToEnd());
             }
+            Assert.Throws<FileNotFoundException>(() => new SolrExportFileStream(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))));
         }
 
         [Fact]
@@ -110,6 +117,35 @@ namespace SolrIRPlugin.Tests
             var handler = Handler("CONTENTID,SIZEINKB,title", "SIZEINKB asc", core1, core2);
             handler.Initialize(new[] { Solr.Url(core1), Solr.Url(core2), "http://127.0.0.1:1/solr/none" }.Select(u => new HostInfo() { url = u }).ToList());
             Assert.ThrowsAny<Exception>(() => handler.Export("*:*", 0, 0, Solr.Input()));
+
+            Environment.SetEnvironmentVariable("ExportMergeTimeout", "0");
+            Environment.SetEnvironmentVariable("SyncMultiNodeProcessing", "true");
+            try
+            {
+                var slow = Solr.Fields(Solr.Init(new SlowMerge(Solr.Init(new SolrQueryLayer(), core1)), core1, core2), "CONTENTID,SIZEINKB,title", "SIZEINKB asc");
+                Assert.StartsWith("Merge of the cores output did not complete", Assert.Throws<Exception>(() => slow.Export("*:*", 0, 0, Solr.Input())).Message);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ExportMergeTimeout", null);
+                Environment.SetEnvironmentVariable("SyncMultiNodeProcessing", null);
+            }
+        }
+
+        /// <summary>
+        /// Export handler whose merge completes a second late.
+        /// </summary>
+        private class SlowMerge : SolrDefaultExportHandler
+        {
+            public SlowMerge(SolrQueryLayer baseQueryLayer) : base(baseQueryLayer)
+            {
+            }
+
+            protected override void coreSort_MergeComplete(List<string> mergedFile)
+            {
+                Thread.Sleep(1000);
+                base.coreSort_MergeComplete(mergedFile);
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using DM2ContentIndexingMsg;
 using Pelvevel.InfoRetrieval;
@@ -92,9 +93,9 @@ namespace SolrIRPlugin.Tests
             var layer = Solr.Init(new SolrQueryLayer(), core);
             var set = new List<string>() { "<field name=\"x\" update=\"set\">1</field>" };
             Assert.Equal("<doc softCommit=\"true\"><mainQueryFetchField>contentid</mainQueryFetchField><subQueryQField>szkb</subQueryQField>"
-                + "<loopDynamicQuery increaseTick=\"false\">a:1</loopDynamicQuery><updateQuery condition=\"b:2\"/><loopSubQuery>c:3</loopSubQuery>"
+                + "<loopDynamicQuery increaseTick=\"false\">a:1</loopDynamicQuery><updateQuery condition=\"b:&quot;2&quot;\"/><loopSubQuery>c:3</loopSubQuery>"
                 + "<field name=\"x\" update=\"set\">1</field></doc>",
-                layer.BuildRecursiveUpdateQuery(set, "(a:1)", "c:3", "(b:2)", "CONTENTID", "SIZEINKB", true, false));
+                layer.BuildRecursiveUpdateQuery(set, "(a:1)", "c:3", "(b:\"2\")", "CONTENTID", "SIZEINKB", true, false));
             Assert.Equal("<doc><loopDynamicQuery increaseTick=\"true\">a:1</loopDynamicQuery><field name=\"x\" update=\"set\">1</field></doc>",
                 layer.BuildRecursiveUpdateQuery(set, "a:1", " ", false, true));
 
@@ -107,7 +108,10 @@ namespace SolrIRPlugin.Tests
         {
             var layer = Solr.Init(new SolrQueryLayer(), Solr.Core());
             var item = new GResultItem() { documentId = " 7 ", sizeKB = 12, modifiedTime = 1704067200, folderPath = "/a" };
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
             var values = layer.GetIndexingNameValues(item);
+            CultureInfo.CurrentCulture = culture;
             Assert.Equal("7", values["contentid"]);
             Assert.Equal("12", values["szkb"]);
             Assert.Equal("2024-01-01T00:00:00Z", values["mtm"]);

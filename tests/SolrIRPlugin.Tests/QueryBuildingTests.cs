@@ -128,7 +128,7 @@ namespace SolrIRPlugin.Tests
             handler.BuildQueryFilter(handler.BuildQuery("author", "ann"));
             handler.BuildPostQueryFilter("SIZEINKB", new List<string>() { "10", "20" }, QueryOperator.OR);
             Assert.Equal(Solr.Csv("1"), Solr.Select(handler, "*:*", "CONTENTID", "CONTENTID asc", 1));
-            Assert.Equal(new List<string>() { "{!cache=false}author:\"ann\"", "{!cvpostfilter}(szkb:\"10\" OR szkb:\"20\")" }, handler.Sent("fq"));
+            Assert.Equal(new List<string>() { "{!cache=false}author:\"ann\"", "{!cvpostfilter cache=false}(szkb:\"10\" OR szkb:\"20\")" }, handler.Sent("fq"));
 
             handler = Solr.Init(new SentSelect(layer), core);
             handler.CacheSolrFilters = true;

@@ -34,6 +34,14 @@ namespace SolrIRPlugin.Tests
             {
                 Assert.Equal(Solr.Csv("1,x"), new StreamReader(stream).ReadToEnd());
             }
+            var unsorted = Solr.Init(new SolrQueryLayer(), core);
+            unsorted.Fields = new List<string>() { "CONTENTID" };
+            using (var stream = (ExportStream)unsorted.Export("*:*", 0, 0, Solr.Input()))
+            {
+                Assert.Equal(Solr.Csv("1", "2", "3"), Solr.Read(stream));
+            }
+            unsorted.Fields = null;
+            Assert.Equal("Export handler cannot work without fields list (fl)", Assert.Throws<Exception>(() => unsorted.Export("*:*", 0, 0, Solr.Input())).Message);
         }
 
         [Fact]

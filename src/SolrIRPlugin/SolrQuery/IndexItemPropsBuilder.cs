@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using Pelvevel.Utils;
 
 namespace SolrIRPlugin.SolrQuery
@@ -44,7 +45,7 @@ namespace SolrIRPlugin.SolrQuery
         /// </summary>
         public void InsertDateValue(string field, long unixTime)
         {
-            InsertFieldValue(field, Helpers.UnixTimeToDateTime(unixTime).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"));
+            InsertFieldValue(field, Helpers.UnixTimeToDateTime(unixTime).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
         }
     }
 }

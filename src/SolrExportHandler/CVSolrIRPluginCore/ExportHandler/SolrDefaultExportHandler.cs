@@ -277,7 +277,10 @@ namespace SolrIRPlugin
                             coreStreams = new Dictionary<string, SolrExportStream>();
                         }
 
-                        coreStreams[coreName] = exportStream;
+                        lock (syncObj)
+                        {
+                            coreStreams[coreName] = exportStream;
+                        }
 
                         if (!ExportConstants.SyncMultiNodeProcessing && numberOfCores > 1)
                         {
@@ -288,7 +291,10 @@ namespace SolrIRPlugin
                             var streamToProcess = exportStream;
                             coreTasks.Add(coreName, factory.StartNew(() => { streamToProcess.Process(false); },
                                 coreToken.Token));
-                            currentParallelCores++;
+                            lock (syncObj)
+                            {
+                                currentParallelCores++;
+                            }
                             //allow two cores to process parallely..
                             while (currentParallelCores >= 2 && !coreToken.IsCancellationRequested)
                             {
@@ -320,7 +326,10 @@ namespace SolrIRPlugin
                     logger.DebugLvl("SolrDefaultExportHandler:Export", 2,
                         "Submitted requested to all cores. Waiting for complete event");
                     var exportMergeTimeout = dmConf.GetWebSearchServerRegistrySettingAsNumber("ExportMergeTimeout", 40); //40mins by default..
-                    completeEvent.WaitOne((int) exportMergeTimeout * 60 * 1000); // for task complete
+                    if (!completeEvent.WaitOne((int) exportMergeTimeout * 60 * 1000)) // for task complete
+                    {
+                        throw new Exception(string.Format("Merge of the cores output did not complete in {0} minutes", exportMergeTimeout));
+                    }
                 }
 
                 if (numberOfCores == 1)

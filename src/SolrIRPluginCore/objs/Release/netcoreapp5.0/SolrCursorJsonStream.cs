@@ -28,10 +28,10 @@ namespace SolrIRPlugin
             if (this.commentsWriterfile != null)
             {
                 var id = (this.Fields.Contains(CVInfoRetrievalServiceNameSpace.SolrConstants.SolrField.Id)) ? Convert.ToString(((JValue)jsonObj[CVInfoRetrievalServiceNameSpace.SolrConstants.SolrField.Id])?.Value) : string.Empty;
-                var ccn = (this.Fields.Contains(CVInfoRetrievalServiceNameSpace.SolrConstants.SolrField.DMCCN)) ? ((JValue)jsonObj[CVInfoRetrievalServiceNameSpace.SolrConstants.SolrField.DMCCN]).Value.ToString() : "0";
-                var am = (this.Fields.Contains(CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.AMID)) ? ((JValue)jsonObj[CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.AMID]).Value.ToString() : "0";
-                var bam = (this.Fields.Contains(CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.AMOF)) ? ((JValue)jsonObj[CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.AMOF]).Value.ToString() : "0";
-                var cgid = (this.Fields.Contains(CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.ContentId)) ? Convert.ToString(((JValue)jsonObj[CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.ContentId]).Value) : string.Empty;
+                var ccn = (this.Fields.Contains(CVInfoRetrievalServiceNameSpace.SolrConstants.SolrField.DMCCN)) ? Convert.ToString(((JValue)jsonObj[CVInfoRetrievalServiceNameSpace.SolrConstants.SolrField.DMCCN])?.Value ?? 0) : "0";
+                var am = (this.Fields.Contains(CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.AMID)) ? Convert.ToString(((JValue)jsonObj[CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.AMID])?.Value ?? 0) : "0";
+                var bam = (this.Fields.Contains(CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.AMOF)) ? Convert.ToString(((JValue)jsonObj[CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.AMOF])?.Value ?? 0) : "0";
+                var cgid = (this.Fields.Contains(CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.ContentId)) ? Convert.ToString(((JValue)jsonObj[CVInfoRetrievalServiceNameSpace.SolrConstants.Keywords.ContentId])?.Value) : string.Empty;
 
                 // commentsWriterfile
                 string line = string.Format("{0},{1},{2},{3},{4}", id, ccn, am, bam, cgid);

@@ -23,6 +23,7 @@ namespace SolrIRPlugin
             catch (Exception ex)
             {
                 LogUtil.getLogger().DebugLvl("SolrExportFileStream", 1, "Failed to open file " + fileToRead + " with exception " + ex.Message);
+                throw;
             }
         }
 
@@ -70,6 +71,7 @@ namespace SolrIRPlugin
             catch (Exception ex)
             {
                 LogUtil.getLogger().logException("SolrExportStream:Read", ex);
+                throw;
             }
             finally
             {

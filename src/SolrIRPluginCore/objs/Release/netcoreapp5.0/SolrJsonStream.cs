@@ -180,7 +180,7 @@ namespace SolrIRPlugin
                         var jarray = (JArray)((object)elem);
                         if (jarray != null)
                         {
-                            outMsgBuilder.Append("\"" + string.Join(",", jarray) + "\"");
+                            outMsgBuilder.Append("\"" + string.Join(",", jarray).Replace("\"", "\"\"") + "\"");
                         }
                     }
                     else if (elem is JValue)
@@ -194,7 +194,7 @@ namespace SolrIRPlugin
             }
 
             var outMsg = outMsgBuilder.ToString();
-            return outMsg.Length > 1 ? outMsg.Remove(outMsg.Length - 1) : outMsg;
+            return outMsg.Length > 0 ? outMsg.Remove(outMsg.Length - 1) : outMsg;
         }
 
         protected override bool Write(object obj)

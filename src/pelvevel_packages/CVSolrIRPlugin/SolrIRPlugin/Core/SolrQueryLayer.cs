@@ -496,7 +496,7 @@ namespace SolrIRPlugin
             DM2SolrQueryBuilder queryFilter = new DM2SolrQueryBuilder(solrSearcher, qFilter, true);
             if (!CacheSolrFilters)
             {
-                queryFilter.Query.FunctionQuery = "{!cache=false}";
+                functionQuery = functionQuery.TrimEnd('}') + " cache=false}";
             }
             queryFilter.Query.FunctionQuery = functionQuery;
             queryFilters.Add(queryFilter.Query);
@@ -657,7 +657,7 @@ namespace SolrIRPlugin
             if (!string.IsNullOrEmpty(updateCondition))
             {
                 updateCondition = updateCondition.Trim(charsToTrim);
-                updateConditionQuery = $"<updateQuery condition=\"{updateCondition}\"/>";
+                updateConditionQuery = $"<updateQuery condition=\"{EscapeXMLSpecialCharacters(updateCondition)}\"/>";
             }
             string subQueryLoop = string.Empty;
             string softCommitQuery = softCommit ? $" softCommit=\"{softCommit.ToString().ToLower()}\"" : string.Empty;

@@ -20,7 +20,7 @@ namespace org.apache.solr.SolrSharp.Query
         }
     }
 
-    public enum SortOrder { Ascending }
+    public enum SortOrder { Ascending, Descending }
 
     public class Sort
     {
