@@ -177,7 +177,7 @@ namespace SolrIRPlugin
                 {
                     if (elem is JArray)
                     {
-                        var jarray = (JArray)((object)elem);
+                        var jarray = (JArray)elem;
                         if (jarray != null)
                         {
                             outMsgBuilder.Append("\"" + string.Join(",", jarray).Replace("\"", "\"\"") + "\"");
@@ -185,7 +185,7 @@ namespace SolrIRPlugin
                     }
                     else if (elem is JValue)
                     {
-                        var data = ((JValue)((object)elem)).Value.ToString();
+                        var data = ((JValue)elem).Value.ToString();
                         outMsgBuilder.Append(this.ReportWriter.HandleSpecialChars(data, true));
                     }
                 }

@@ -99,13 +99,13 @@ namespace SolrIRPlugin
             propsBuilder.InsertFieldValue("AFILEID", item.aFileId);
             propsBuilder.InsertFieldValue("AFILELENGTH", item.aFileLength);
             propsBuilder.InsertFieldValue("AFILEOFFSET", item.aFileOffset);
-            propsBuilder.InsertFieldValue("COMMCELLNO", (long)item.commcellNo);
-            propsBuilder.InsertFieldValue("DATA_TYPE", (long)item.dataType);
+            propsBuilder.InsertFieldValue("COMMCELLNO", item.commcellNo);
+            propsBuilder.InsertFieldValue("DATA_TYPE", item.dataType);
             propsBuilder.InsertFieldValue("CV_TURBO_GUID", item.turboGuid);
             propsBuilder.InsertFieldValue("FAST_VIEWSOURCEURL", item.viewsourceurl);
-            propsBuilder.InsertFieldValue("APPTYPE", (long)item.appType);
-            propsBuilder.InsertFieldValue("APPID", (long)item.appId);
-            propsBuilder.InsertFieldValue("CLIENTID", (long)item.clientId);
+            propsBuilder.InsertFieldValue("APPTYPE", item.appType);
+            propsBuilder.InsertFieldValue("APPID", item.appId);
+            propsBuilder.InsertFieldValue("CLIENTID", item.clientId);
             propsBuilder.InsertFieldValue("SIZEINKB", item.sizeKB);
             propsBuilder.InsertDateValue("MODIFIEDTIME", item.modifiedTime);
             propsBuilder.InsertDateValue("FILE_ACCESSEDTIME", item.accessTime);
@@ -144,14 +144,14 @@ namespace SolrIRPlugin
                 propsBuilder.InsertFieldValue("EMAIL_HEADER", eMail.header);
                 propsBuilder.InsertFieldValue("EMAIL_CONVINDEX", eMail.convid);
                 propsBuilder.InsertFieldValue("EMAIL_CONVTOPIC", eMail.convtopic);
-                propsBuilder.InsertFieldValue("EMAIL_MSGFLAGS", (long)eMail.messageFlags);
+                propsBuilder.InsertFieldValue("EMAIL_MSGFLAGS", eMail.messageFlags);
                 propsBuilder.InsertFieldValue("EMAIL_CATEGORY", eMail.category);
-                propsBuilder.InsertFieldValue("EMAIL_IMPORTANCE", (long)eMail.importance);
+                propsBuilder.InsertFieldValue("EMAIL_IMPORTANCE", eMail.importance);
             }
 
             if (item.cloudId > 0)
             {
-                propsBuilder.InsertFieldValue("CLOUDID", (long)item.cloudId);
+                propsBuilder.InsertFieldValue("CLOUDID", item.cloudId);
             }
             if (item.itemAddedTime > 0L)
             {
