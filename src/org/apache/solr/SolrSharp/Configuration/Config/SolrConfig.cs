@@ -297,53 +297,53 @@ namespace org.apache.solr.SolrSharp.Configuration.Config
 
         private JProperty UpdateComponent(ComponentRequestWrapper obj, ApiOperationType apiOperationType)
         {
-            JObject obj1 = null;
+            JObject componentJson = null;
             switch (obj.configComponent)
             {
                 case (ConfigComponentName.processor):
                     {
-                        obj1 = new UpdateProcessor(obj.componentInfo).GetJson();
+                        componentJson = new UpdateProcessor(obj.componentInfo).GetJson();
                         break;
                     }
                 case (ConfigComponentName.requestHandler):
                     {
-                        obj1 = new RequestHandler(obj.componentInfo).GetJson();
+                        componentJson = new RequestHandler(obj.componentInfo).GetJson();
                         break;
                     }
                 case (ConfigComponentName.initParams):
                     {
-                        obj1 = new InitParams(obj.componentInfo).GetJson();
+                        componentJson = new InitParams(obj.componentInfo).GetJson();
                         break;
                     }
                 case (ConfigComponentName.searchComponent):
                     {
-                        obj1 = new SearchComponent(obj.componentInfo).GetJson();
+                        componentJson = new SearchComponent(obj.componentInfo).GetJson();
                         break;
                     }
                 case (ConfigComponentName.transformer):
                     {
-                        obj1 = new Transformer(obj.componentInfo).GetJson();
+                        componentJson = new Transformer(obj.componentInfo).GetJson();
                         break;
                     }
                 case (ConfigComponentName.queryParser):
                     {
-                        obj1 = new QueryParser(obj.componentInfo).GetJson();
+                        componentJson = new QueryParser(obj.componentInfo).GetJson();
                         break;
                     }
                 default:
                     break;
             }
 
-            BaseComponentType objDynamic = null;
+            BaseComponentType componentCommand = null;
             if (apiOperationType == ApiOperationType.Add)
             {
-                objDynamic = new AddComponent(obj.configComponent, obj1);
+                componentCommand = new AddComponent(obj.configComponent, componentJson);
             }
             else
             {
-                objDynamic = new UpdateComponent(obj.configComponent, obj1);
+                componentCommand = new UpdateComponent(obj.configComponent, componentJson);
             }
-            return objDynamic.GetJson();
+            return componentCommand.GetJson();
         }
     }
 }
