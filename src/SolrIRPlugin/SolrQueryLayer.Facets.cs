@@ -181,11 +181,10 @@ namespace SolrIRPlugin
             {
                 foreach (var d in statInfo.dateParameter)
                 {
-                    var suuid = d.displayName;
                     var fromDateQuery = GetFormattedTimeFromUnixTime(d.startUnixDate.ToString());
                     var toDateQuery = GetFormattedTimeFromUnixTime(d.endUnixDate.ToString());
 
-                    var dqMap = BuildQueryMap(BuildRangeQuery(suuid, fromDateQuery, toDateQuery));
+                    var dqMap = BuildQueryMap(BuildRangeQuery(d.displayName, fromDateQuery, toDateQuery));
                     d.gapInDays = (Pelvevel.Utils.Helpers.UnixTimeToDateTime(d.endUnixDate) - Pelvevel.Utils.Helpers.UnixTimeToDateTime(d.startUnixDate)).Days;
                     statParamContainer[CreateStatFacets(statInfo, dqMap)] = d;
                 }
